@@ -207,42 +207,42 @@ namespace RalvaTro
             {
                 foreach (var item in entry)
                 {
-                    if (item.Key == "Host" && WatermarkHelper.IsFlagOn(WatermarkHelper.eWatermarkCheckFlag.WATERMARK_CHECK_FLAG_HOST_NAME))
+                    if (item.Key == "Host" && WatermarkHelper.IsFlagOn((int)WaterMarkFlags.HostName))
                     {
                         if (hostName != item.Value)
                         {
                             return false;
                         }
                     }
-                    else if (item.Key == "MAC" && WatermarkHelper.IsFlagOn(WatermarkHelper.eWatermarkCheckFlag.WATERMARK_CHECK_FLAG_MAC_ADD))
+                    else if (item.Key == "MAC" && WatermarkHelper.IsFlagOn((int)WaterMarkFlags.MacAddress))
                     {
                         if(macAddress != item.Value)
                         {
                             return false;
                         }
                     }
-                    else if (item.Key == "IP" && WatermarkHelper.IsFlagOn(WatermarkHelper.eWatermarkCheckFlag.WATERMARK_CHECK_FLAG_IP_ADD))
+                    else if (item.Key == "IP" && WatermarkHelper.IsFlagOn((int)WaterMarkFlags.IP))
                     {
                         if (ipAddress != item.Value)
                         {
                             return false;
                         }
                     }
-                    else if (item.Key =="TS" && WatermarkHelper.IsFlagOn(WatermarkHelper.eWatermarkCheckFlag.WATERMARK_CHECK_FLAG_TIMESTAMP))
+                    else if (item.Key =="TS" && WatermarkHelper.IsFlagOn((int)WaterMarkFlags.TimeStamp))
                     {
                         if(timeStamp != item.Value)
                         {
                             return false;
                         }
                     }
-                    else if (item.Key == "UserName" && WatermarkHelper.IsFlagOn(WatermarkHelper.eWatermarkCheckFlag.WATERMARK_CHECK_FLAG_USER_NAME ))
+                    else if (item.Key == "UserName" && WatermarkHelper.IsFlagOn((int)WaterMarkFlags.UserName))
                     {
                         if(userName != item.Value)
                         {
                             return false;
                         }
                     }
-                    else if(item.Key=="CustomWMString" && WatermarkHelper.IsFlagOn(WatermarkHelper.eWatermarkCheckFlag.WATERMARK_CHECK_FLAG_CUSTOM_STRING))
+                    else if(item.Key=="CustomWMString" && WatermarkHelper.IsFlagOn((int)WaterMarkFlags.CustomWMText))
                     {
                         if(customString !=item.Value)
                         {
@@ -737,7 +737,7 @@ namespace RalvaTro
         
         public ErrorCodeEnum IsWatermarkedDocument(String filePath, FileTypeEnum fileType)
         { 
-            ErrorCodeEnum retVal = ErrorCodeEnum.ERROR_VELREVAN_NOT_WATERMARKED;
+            ErrorCodeEnum retVal = ErrorCodeEnum.ERROR_QHWM_NOT_WATERMARKED;
             PdfDocument pDocument;
 
             //Here we have used both try catch and many return function because we want to leave unconditionally for faster exit.
@@ -779,11 +779,11 @@ namespace RalvaTro
                 // and custom text play no part in this result.
                 if (record["MAC"].Equals(strMacAddress) && record["Host"].Equals(strHostName) && record["IP"].Equals(strIpAddress))
                 {
-                    retVal = ErrorCodeEnum.ERROR_VELREVAN_ALREADY_WATERMARKED_ON_SAME_MAC;
+                    retVal = ErrorCodeEnum.ERROR_QHWM_ALREADY_WATERMARKED_ON_SAME_MAC;
                 }
                 else
                 {
-                    retVal = ErrorCodeEnum.ERROR_VELREVAN_ALREADY_WATERMARKED_ON_DIFF_MAC;
+                    retVal = ErrorCodeEnum.ERROR_QHWM_ALREADY_WATERMARKED_ON_DIFF_MAC;
                 }
             }
 

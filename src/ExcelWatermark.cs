@@ -381,7 +381,7 @@ namespace RalvaTro
                 // as not watermarked.
                 if (ss == null)
                 {
-                    return ErrorCodeEnum.ERROR_VELREVAN_INTERNAL;
+                    return ErrorCodeEnum.ERROR_QHWM_INTERNAL;
                 }
                 using (SpreadsheetDocument spreadsheetDocument = SpreadsheetDocument.Open(ss, false))
                 {
@@ -389,7 +389,7 @@ namespace RalvaTro
                     string retExtendedData = "";
                     if (WatermarkHelper.GetExtendedData(spreadsheetDocument.WorkbookPart, ref retExtendedData))
                     {
-                        ErrorCodeEnum ret = ErrorCodeEnum.ERROR_VELREVAN_SUCCESS;
+                        ErrorCodeEnum ret = ErrorCodeEnum.ERROR_QHWM_SUCCESS;
                         if (WatermarkHelper.IsWatermarked(retExtendedData, watermarkContent.GetHostName(), watermarkContent.GetMacAddress(), watermarkContent.GetUserName(), watermarkContent.GetIPAddress(), ref ret ))
                         {
                             return ret;
@@ -405,7 +405,7 @@ namespace RalvaTro
                 }
                 throw e;
         }
-            return ErrorCodeEnum.ERROR_VELREVAN_NOT_WATERMARKED;
+            return ErrorCodeEnum.ERROR_QHWM_NOT_WATERMARKED;
         }
 
             

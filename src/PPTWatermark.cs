@@ -335,18 +335,18 @@ namespace RalvaTro
                 // as an internal error rather than as not watermarked.
                 packagePart = WatermarkHelper.CheckFileSizeAndReturnStreamHandleEx(filePath, DocumentWatermark.GetWatermarkAttributes().GetMaxFileSize());
                 if (packagePart == null)
-                    return ErrorCodeEnum.ERROR_VELREVAN_INTERNAL;
+                    return ErrorCodeEnum.ERROR_QHWM_INTERNAL;
 
                 using (PresentationDocument presentationDocument = PresentationDocument.Open(packagePart, false)) // Open the file in read-only mode
                 {
                     PresentationPart presentationPart = presentationDocument.PresentationPart;
 
-                    if (WatermarkHelper.GetExtendedData(presentationPart, out watermarkString))
+                    if (WatermarkHelper.GetExtendedData(presentationPart, ref watermarkString))
                     {
-                        ErrorCodeEnum errorCode = ErrorCodeEnum.ERROR_VELREVAN_SUCCESS;
+                        ErrorCodeEnum errorCode = ErrorCodeEnum.ERROR_QHWM_SUCCESS;
                         // Only a record matching this host, MAC address, user and IP counts.
                         // errorCode then comes from the helper rather than always being success.
-                        if (WatermarkHelper.IsWatermarked(watermarkString, watermarkContent.GetHostName(), watermarkContent.GetMacAddress(), watermarkContent.GetUserName(), watermarkContent.GetIPAddress(), out errorCode)) //get watermarked record
+                        if (WatermarkHelper.IsWatermarked(watermarkString, watermarkContent.GetHostName(), watermarkContent.GetMacAddress(), watermarkContent.GetUserName(), watermarkContent.GetIPAddress(), ref errorCode)) //get watermarked record
                         {
                             presentationDocument.Dispose();
                             packagePart.Close();
@@ -356,13 +356,13 @@ namespace RalvaTro
                         {
                             presentationDocument.Dispose();
                             packagePart.Close();
-                            return ErrorCodeEnum.ERROR_VELREVAN_NOT_WATERMARKED;
+                            return ErrorCodeEnum.ERROR_QHWM_NOT_WATERMARKED;
                         }
                     }
 
                     presentationDocument.Dispose();
                     packagePart.Close();
-                    return ErrorCodeEnum.ERROR_VELREVAN_NOT_WATERMARKED;
+                    return ErrorCodeEnum.ERROR_QHWM_NOT_WATERMARKED;
                 }
 
             }
@@ -374,7 +374,7 @@ namespace RalvaTro
                 }
                 // Any read or parse failure is treated as not watermarked, so a damaged file will
                 // be offered for watermarking.
-                return ErrorCodeEnum.ERROR_VELREVAN_NOT_WATERMARKED;
+                return ErrorCodeEnum.ERROR_QHWM_NOT_WATERMARKED;
             }
         }
 
@@ -400,7 +400,7 @@ namespace RalvaTro
                     string newXMLString = "";
 
                     string existingXMLString = "";
-                    if (WatermarkHelper.GetExtendedData(presentationPart, out watermarkString))
+                    if (WatermarkHelper.GetExtendedData(presentationPart, ref watermarkString))
                     {
                         // Read the last record
                         if (DocumentWatermark.GetWatermarkAttributes().GetVisibilityCount() == 1)

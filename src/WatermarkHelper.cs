@@ -267,35 +267,35 @@ namespace RalvaTro
             else
             {
                 Console.WriteLine("No child Elements");
-                ErrorNum = ErrorCodeEnum.ERROR_VELREVAN_NOT_WATERMARKED;
+                ErrorNum = ErrorCodeEnum.ERROR_QHWM_NOT_WATERMARKED;
                 return true;
             }
 
             // The checks run in order and the first enabled mismatch decides ErrorNum; every path
             // returns true, so callers must read ErrorNum rather than the return value. The
             // default stands when no enabled field differs.
-            ErrorNum = ErrorCodeEnum.ERROR_VELREVAN_ALREADY_WATERMARKED_ON_SAME_MAC;
-            if (strMac != strMacAdd && IsFlagOn((int)WaterMarkCheckFlags.CHECK_FLAG_MAC_ADDRESS))
+            ErrorNum = ErrorCodeEnum.ERROR_QHWM_ALREADY_WATERMARKED_ON_SAME_MAC;
+            if (strMac != strMacAdd && IsFlagOn((int)WaterMarkFlags.MacAddress))
             {
-                ErrorNum = ErrorCodeEnum.ERROR_VELREVAN_ALREADY_WATERMARKED_ON_DIFF_MAC;
+                ErrorNum = ErrorCodeEnum.ERROR_QHWM_ALREADY_WATERMARKED_ON_DIFF_MAC;
                 return true;
             }
-            if (strHostName != strhostName && IsFlagOn((int)WaterMarkCheckFlags.CHECK_FLAG_HOST_NAME))
+            if (strHostName != strhostName && IsFlagOn((int)WaterMarkFlags.HostName))
             {
-                ErrorNum = ErrorCodeEnum.ERROR_VELREVAN_ALREADY_WATERMARKED_ON_DIFF_MAC;
+                ErrorNum = ErrorCodeEnum.ERROR_QHWM_ALREADY_WATERMARKED_ON_DIFF_MAC;
                 return true;
             }
-            if (strUser != strUserName && IsFlagOn((int)WaterMarkCheckFlags.CHECK_FLAG_USERNAME))
+            if (strUser != strUserName && IsFlagOn((int)WaterMarkFlags.UserName))
             {
-                ErrorNum = ErrorCodeEnum.ERROR_VELREVAN_ALREADY_WATERMARKED_ON_DIFF_MAC;
+                ErrorNum = ErrorCodeEnum.ERROR_QHWM_ALREADY_WATERMARKED_ON_DIFF_MAC;
                 return true;
             }
 
             // An IP mismatch leaves the same-MAC code in place, unlike the MAC, host and user
             // checks above.
-            if (strIpAddress != strIp && IsFlagOn((int)WaterMarkCheckFlags.CHECK_FLAG_IP_ADDRESS))
+            if (strIpAddress != strIp && IsFlagOn((int)WaterMarkFlags.IP))
             {
-                ErrorNum = ErrorCodeEnum.ERROR_VELREVAN_ALREADY_WATERMARKED_ON_SAME_MAC;
+                ErrorNum = ErrorCodeEnum.ERROR_QHWM_ALREADY_WATERMARKED_ON_SAME_MAC;
                 return true;
             }
 
@@ -430,27 +430,27 @@ namespace RalvaTro
                 else if (xItem.Name == "CustomWMString") strCustmString = xItem.Value;
             }
 
-            if (strHostName != hostName && IsFlagOn((int)WaterMarkCheckFlags.CHECK_FLAG_HOST_NAME))
+            if (strHostName != hostName && IsFlagOn((int)WaterMarkFlags.HostName))
             {
                 return false;
             }
-            if (ipAddress != strIp && IsFlagOn((int)WaterMarkCheckFlags.CHECK_FLAG_IP_ADDRESS))
+            if (ipAddress != strIp && IsFlagOn((int)WaterMarkFlags.IP))
             {
                 return false;
             }
-            if (strMac != macAddress && IsFlagOn((int)WaterMarkCheckFlags.CHECK_FLAG_MAC_ADDRESS))
+            if (strMac != macAddress && IsFlagOn((int)WaterMarkFlags.MacAddress))
             {
                 return false;
             }
-            if (timeStamp != strTs && IsFlagOn((int)WaterMarkCheckFlags.CHECK_FLAG_TIME_STAMP))
+            if (timeStamp != strTs && IsFlagOn((int)WaterMarkFlags.TimeStamp))
             {
                 return false;
             }
-            if (strUser != userName && IsFlagOn((int)WaterMarkCheckFlags.CHECK_FLAG_USERNAME))
+            if (strUser != userName && IsFlagOn((int)WaterMarkFlags.UserName))
             {
                 return false;
             }
-            if (customString != strCustmString && IsFlagOn((int)WaterMarkCheckFlags.CHECK_CUSTOMSTRING))
+            if (customString != strCustmString && IsFlagOn((int)WaterMarkFlags.CustomWMText))
             {
                 return false;
             }
