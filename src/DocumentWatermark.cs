@@ -288,7 +288,7 @@ namespace RalvaTro
             if (bIsolatedStorageFound == false)
             {
                 Evidence newEvidence = new Evidence();
-                newEvidence.AddHostEvidence(new Zone(SecurityZone.MyComputer));
+                newEvidence.AddHost(new Zone(SecurityZone.MyComputer));
                 AppDomain newAppDomain =
                     AppDomain.CreateDomain(AppDomain.CurrentDomain.FriendlyName + "_Evidence", newEvidence);
                 // CreateInstanceAndUnwrap returns proxies into the new domain, so these types must
