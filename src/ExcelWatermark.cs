@@ -383,6 +383,7 @@ namespace RalvaTro
                 {
                     return ErrorCodeEnum.ERROR_QHWM_INTERNAL;
                 }
+                using (ss)
                 using (SpreadsheetDocument spreadsheetDocument = SpreadsheetDocument.Open(ss, false))
                 {
                     Sheets sheets = spreadsheetDocument.WorkbookPart.Workbook.GetFirstChild<Sheets>();

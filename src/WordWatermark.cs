@@ -281,6 +281,7 @@ namespace RalvaTro
             }
             var watermarkContent = new WatermarkContent();
             // Opened read-only; this check never modifies the file.
+            using (stream)
             using (WordprocessingDocument doc = WordprocessingDocument.Open(stream, false))
             {
                 // A package without a main part or body cannot hold the header, so it is reported
