@@ -445,7 +445,7 @@ namespace RalvaTro
                         // When the last record already matches this host, address, user, time and
                         // custom text, only its timestamp is refreshed instead of appending a
                         // duplicate entry.
-                        if (!WatermarkHelper.CheckLastRecord(retExtendedData, 1, watermarkContent.GetHostName(), watermarkContent.GetIPAddress(), watermarkContent.GetMacAddress(), watermarkContent.GetUserName(), watermarkContent.GetTimeStamp(), DocumentWatermark.GetWatermarkAttributes().GetCustomWatermarkText()))
+                        if (!WatermarkHelper.CheckLastRecord(retExtendedData, 1, watermarkContent.GetHostName(), watermarkContent.GetUserName(), watermarkContent.GetMacAddress(), watermarkContent.GetIPAddress(), watermarkContent.GetTimeStamp(), DocumentWatermark.GetWatermarkAttributes().GetCustomWatermarkText()))
                         {
                             updatedXML = WatermarkHelper.AppendNodeInXMLList(retExtendedData, watermarkContent.GetMacAddress(), watermarkContent.GetIPAddress(), watermarkContent.GetTimeStamp(), watermarkContent.GetHostName(), watermarkContent.GetUserName(), DocumentWatermark.GetWatermarkAttributes().GetHistoryCount(), DocumentWatermark.GetWatermarkAttributes().GetCustomWatermarkText());
                             string concatenator = "";
