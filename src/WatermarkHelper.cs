@@ -190,9 +190,8 @@ namespace RalvaTro
         }
 
         /// <summary>
-        /// Creates the part on first write. When the part already exists, text is written from the
-        /// start of its stream; a shorter value than before can leave old trailing bytes unless
-        /// GetStream truncates.
+        /// Creates the part on first write. When the part already exists, its stream is truncated
+        /// and the text written from the start.
         /// </summary>
         public static bool SetExtendedData(OpenXmlPart openXmlPart, string data)
         {
@@ -217,7 +216,7 @@ namespace RalvaTro
                 }
                 else
                 {
-                    StreamWriter writer = new StreamWriter(oxPart.GetStream());
+                    StreamWriter writer = new StreamWriter(oxPart.GetStream(FileMode.Create));
                     writer.Write(data);
                     writer.Flush();
                     writer.Close();
