@@ -182,6 +182,25 @@ namespace RalvaTro.Tests
         }
 
         [Fact]
+        public void PdfHistoryPastTheHistoryCountDropsTheOldest()
+        {
+            string path = Samples.Copy("sample.pdf");
+            foreach (string text in new[] { "A", "B", "C" })
+            {
+                Samples.Configure(a => { a.SetHistoryCount(2); Samples.SetCustomText(a, text); });
+                Assert.Equal(ErrorCodeEnum.ERROR_QHWM_SUCCESS, Samples.Stamp(path, FileTypeEnum.PDF));
+            }
+
+            using (PdfDocument doc = PdfReader.Open(path, PdfDocumentOpenMode.Import))
+            {
+                PdfDictionary history = doc.Info.Elements.GetDictionary("/WaterMarks");
+                Assert.Equal(new[] { "/WaterMark1", "/WaterMark2" }, history.Elements.Keys);
+                Assert.Equal(new[] { "B", "C" }, history.Elements.Keys.Select(key => history.Elements.GetDictionary(key).Elements.GetString("/CustomWMString")));
+            }
+            Assert.Equal(ErrorCodeEnum.ERROR_QHWM_ALREADY_WATERMARKED_ON_SAME_MAC, new DocumentWatermark().IsWatermarkedDocument(path, FileTypeEnum.PDF));
+        }
+
+        [Fact]
         public void DisplayFlagsAndCustomTextDecideTheText()
         {
             Samples.Configure(a =>
