@@ -281,7 +281,7 @@ namespace RalvaTro
             return true;
         }
 
-        private Boolean UpdateWaterMarkHistory(ref PdfDocument pDocument, ref WatermarkContent watermarkContent)
+        private Boolean UpdateWaterMarkHistory(ref PdfDocument pDocument, ref WatermarkContent watermarkContent, String strImageId)
         {
             if (!(pDocument.Info.Elements.ContainsKey("/WaterMarks")))
             {
@@ -301,6 +301,7 @@ namespace RalvaTro
                 return false; // Water mark record is empty.
             }
             latestWmRecord.Elements["/TS"] = new PdfString(watermarkContent.GetTimeStamp());
+            latestWmRecord.Elements["/LastImageIdAdded"] = new PdfString(strImageId);
 
             return true;        
         }
@@ -570,6 +571,7 @@ namespace RalvaTro
                 XImage img;
                 MemoryStream newMemStream = new MemoryStream();
                 bmp.Save(newMemStream, System.Drawing.Imaging.ImageFormat.Png);
+                bmp.Dispose();
                 newMemStream.Position = 0;
                 img = XImage.FromStream(newMemStream);
 
@@ -595,6 +597,7 @@ namespace RalvaTro
                     double YaxisMarkImage = (page.Height.Point - imgHeightInPoints) / 2;
                     XGraphics xgrfx = XGraphics.FromPdfPage(page);
                     xgrfx.DrawImage(img, XaxisMarkImage, YaxisMarkImage, imgWidthInPoints, imgHeightInPoints);
+                    xgrfx.Dispose();
                 }
 
                 // Get list of image after adding 
@@ -606,10 +609,10 @@ namespace RalvaTro
                     // and after drawing, since DrawImage does not return the resource name it
                     // creates.
                     List<string> listDif = GetListOfImgId(firstPageAfterUpdate).Except(ListOfImgIdBefore).ToList<string>();
-                    String strDifImgId = listDif.ElementAt(0);
+                    strImageId = listDif.ElementAt(0);
                 }
 
-                if (UpdateWaterMarkHistory(ref pDocument, ref watermarkContent))
+                if (UpdateWaterMarkHistory(ref pDocument, ref watermarkContent, strImageId))
                 {
                     return true;
                 }
@@ -632,6 +635,7 @@ namespace RalvaTro
                 XImage img;
                 MemoryStream newMemStream = new MemoryStream();
                 bmp.Save(newMemStream, System.Drawing.Imaging.ImageFormat.Png);
+                bmp.Dispose();
                 newMemStream.Position = 0;
                 img = XImage.FromStream(newMemStream);
 
@@ -655,6 +659,7 @@ namespace RalvaTro
                     double YaxisMarkImage = (page.Height.Point - imgHeightInPoints) / 2;
                     XGraphics xgrfx = XGraphics.FromPdfPage(page);
                     xgrfx.DrawImage(img, XaxisMarkImage, YaxisMarkImage, imgWidthInPoints, imgHeightInPoints);
+                    xgrfx.Dispose();
                 }
 
                 // Get list of image after adding 

@@ -17,23 +17,23 @@ namespace RalvaTro
         private static IWatermark? wordInstance = null;
         private static IWatermark? excelInstance = null;
         private static IWatermark? pptInstance = null;
-        private static IWatermark? pdfInstance = null;
+        private static volatile IWatermark? pdfInstance = null;
         private static readonly Object padlock = new Object();
         private static WatermarkAttributes? watermarkAtributes = null;
 
         /// <summary>
-        /// wordInstance serves as the marker for all four instances, because
-        /// VerifySecurityEvidenceForIsolatedStorage sets them together. The double check keeps that
+        /// pdfInstance serves as the marker for all four instances, because
+        /// VerifySecurityEvidenceForIsolatedStorage sets it last. The double check keeps that
         /// setup to a single run under the lock.
         /// </summary>
         private static IWatermark? GetInstance(FileTypeEnum fileType)
         {
             IWatermark? instance = null;
-            if (wordInstance is null)
+            if (pdfInstance is null)
             {
                 lock (padlock)
                 {
-                    if (wordInstance is null)
+                    if (pdfInstance is null)
                     {
                         VerifySecurityEvidenceForIsolatedStorage();
                     }
@@ -104,6 +104,10 @@ namespace RalvaTro
             ErrorCodeEnum errorCode = ErrorCodeEnum.ERROR_QHWM_NOT_WATERMARKED;
             try
             {
+                if (filePath is null)
+                {
+                    return ErrorCodeEnum.ERROR_QHWM_FILE_PATH_NULL;
+                }
                 // Temporary files are reported as not allowed rather than inspected.
                 if (filePath.EndsWith(".tmp"))
                 {
@@ -157,6 +161,10 @@ namespace RalvaTro
                     return ErrorCodeEnum.ERROR_QHWM_INTERNAL;
                 }
 
+                if (filePath is null)
+                {
+                    return ErrorCodeEnum.ERROR_QHWM_FILE_PATH_NULL;
+                }
                 // Temporary files are skipped but still reported as success, unlike
                 // IsWatermarkedDocument, which rejects them.
                 if (filePath.EndsWith(".tmp"))
@@ -216,6 +224,10 @@ namespace RalvaTro
                 watermarkAtributes.fontname = wmAttributes.fontname;
                 watermarkAtributes.fontsize = wmAttributes.fontsize;
                 watermarkAtributes.position = wmAttributes.position;
+                watermarkAtributes.height = wmAttributes.height;
+                watermarkAtributes.width = wmAttributes.width;
+                watermarkAtributes.x = wmAttributes.x;
+                watermarkAtributes.y = wmAttributes.y;
                 watermarkAtributes.SetVisibilityCount(
                         wmAttributes.GetVisibilityCount());
                 watermarkAtributes.SetHistoryCount(

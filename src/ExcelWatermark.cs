@@ -103,7 +103,9 @@ namespace RalvaTro
 
             foreach (var part in listOfImagePartsToDelete)
             {
-                worksheetPart.DeletePart(part);
+                // An image linked only from a VML drawing goes with that drawing below.
+                if (worksheetPart.ImageParts.Contains(part))
+                    worksheetPart.DeletePart(part);
             }
 
             // VML parts are deleted after their images so the image relationships can still be
@@ -193,7 +195,7 @@ namespace RalvaTro
 
                 headerFooter.Append(oddHeader);
                 // Worksheet children must follow schema order; the header/footer goes before the
-                // last element found that is listed as coming after it, or at the end if there is
+                // first element found that is listed as coming after it, or at the end if there is
                 // none.
                 OpenXmlElement oe = GetPreceedingElementForHeaderFooter(worksheetPart);
 
@@ -258,7 +260,7 @@ namespace RalvaTro
 
 
         /// <summary>
-        /// Scans children from the end and returns the last element whose type is listed; the
+        /// Scans children from the start and returns the first element whose type is listed; the
         /// caller inserts before it, or appends when null.
         /// </summary>
         public static OpenXmlElement GetPreceedingElementForLegacyHF(WorksheetPart worksheetPart)
@@ -275,7 +277,7 @@ namespace RalvaTro
             };
 
             OpenXmlElement preceedingSiblingOfLegacyHeaderFooterElement = null;
-            foreach (var element in worksheetPart.Worksheet.ChildElements.Reverse())
+            foreach (var element in worksheetPart.Worksheet.ChildElements)
             {
                 if (legacyDrawingHFPreceedingElementList.Contains(element.GetType()))
                 {
@@ -294,12 +296,13 @@ namespace RalvaTro
         {
             List<Type> headerFooterPreceedingElementList = new List<Type>()
             {
-            typeof (CellWatches),
-            typeof (CellWatches),
-            typeof (PageBreakType),
+            typeof (RowBreaks),
+            typeof (ColumnBreaks),
             typeof (CustomProperties),
             typeof (CellWatches),
+            typeof (IgnoredErrors),
             typeof (Drawing),
+            typeof (LegacyDrawing),
             typeof (DrawingHeaderFooter),
             typeof (Picture),
             typeof (OleObjects),
@@ -310,7 +313,7 @@ namespace RalvaTro
             };
 
             OpenXmlElement preceedingSiblingOfHeaderFooterElement = null;
-            foreach (var element in worksheetPart.Worksheet.ChildElements.Reverse())
+            foreach (var element in worksheetPart.Worksheet.ChildElements)
             {
                 if (headerFooterPreceedingElementList.Contains(element.GetType()))
                 {
@@ -332,7 +335,7 @@ namespace RalvaTro
             };
 
             OpenXmlElement preceedingSiblingOfHeaderFooterElement = null;
-            foreach (var element in worksheetPart.Worksheet.ChildElements.Reverse())
+            foreach (var element in worksheetPart.Worksheet.ChildElements)
             {
                 if (headerFooterPreceedingElementList.Contains(element.GetType()))
                 {
@@ -448,23 +451,23 @@ namespace RalvaTro
                         if (!WatermarkHelper.CheckLastRecord(retExtendedData, 1, watermarkContent.GetHostName(), watermarkContent.GetUserName(), watermarkContent.GetMacAddress(), watermarkContent.GetIPAddress(), watermarkContent.GetTimeStamp(), DocumentWatermark.GetWatermarkAttributes().GetCustomWatermarkText()))
                         {
                             updatedXML = WatermarkHelper.AppendNodeInXMLList(retExtendedData, watermarkContent.GetMacAddress(), watermarkContent.GetIPAddress(), watermarkContent.GetTimeStamp(), watermarkContent.GetHostName(), watermarkContent.GetUserName(), DocumentWatermark.GetWatermarkAttributes().GetHistoryCount(), DocumentWatermark.GetWatermarkAttributes().GetCustomWatermarkText());
-                            string concatenator = "";
-
-                            // When the text built from history differs from the current-only text,
-                            // the two are joined with a newline unless one already ends it, e.g.
-                            // "A" and "B" become "A\nB".
-                            if (watermarkString.CompareTo(finalWatermarkString) != 0)
-                            {
-                                if (watermarkString[watermarkString.Length - 1] != '\n')
-                                {
-                                    concatenator = "\n";
-                                }
-                                finalWatermarkString = watermarkString + concatenator + finalWatermarkString;
-                            }
                         }
                         else
                         {
                             updatedXML = WatermarkHelper.UpdateLastRecord(retExtendedData, watermarkContent.GetTimeStamp());
+                        }
+                        string concatenator = "";
+
+                        // When the text built from history differs from the current-only text,
+                        // the two are joined with a newline unless one already ends it, e.g.
+                        // "A" and "B" become "A\nB".
+                        if (watermarkString.CompareTo(finalWatermarkString) != 0)
+                        {
+                            if (watermarkString[watermarkString.Length - 1] != '\n')
+                            {
+                                concatenator = "\n";
+                            }
+                            finalWatermarkString = watermarkString + concatenator + finalWatermarkString;
                         }
                     }
                     else

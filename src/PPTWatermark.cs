@@ -421,25 +421,25 @@ namespace RalvaTro
                         {
                             // Appending new attribute to existing file and setting it in Extended Property
                             newXMLString = WatermarkHelper.AppendNodeInXMLList(watermarkString, watermarkContent.GetMacAddress(), watermarkContent.GetIPAddress(), watermarkContent.GetTimeStamp(), watermarkContent.GetHostName(), watermarkContent.GetUserName(), DocumentWatermark.GetWatermarkAttributes().GetHistoryCount(), DocumentWatermark.GetWatermarkAttributes().GetCustomWatermarkText());
-
-                            // Only place watermarks that are different from existing ones
-                            string extraLine = "";
-                            // Earlier records are prepended only when their text differs from the
-                            // current text, so identical text is never shown twice.
-                            if (existingXMLString.CompareTo(waterMarkText) != 0)
-                            {
-                                if (existingXMLString[existingXMLString.Length - 1] != '\n')
-                                {
-                                    // Keeps the new text on its own line under the previous
-                                    // records.
-                                    extraLine = "\n";
-                                }
-                                waterMarkText = existingXMLString + extraLine + waterMarkText;
-                            }
                         }
                         else //update last record
                         {
                             newXMLString = WatermarkHelper.UpdateLastRecord(watermarkString, watermarkContent.GetTimeStamp());
+                        }
+
+                        // Only place watermarks that are different from existing ones
+                        string extraLine = "";
+                        // Earlier records are prepended only when their text differs from the
+                        // current text, so identical text is never shown twice.
+                        if (existingXMLString.CompareTo(waterMarkText) != 0)
+                        {
+                            if (existingXMLString[existingXMLString.Length - 1] != '\n')
+                            {
+                                // Keeps the new text on its own line under the previous
+                                // records.
+                                extraLine = "\n";
+                            }
+                            waterMarkText = existingXMLString + extraLine + waterMarkText;
                         }
 
                     }

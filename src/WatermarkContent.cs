@@ -22,7 +22,7 @@ namespace RalvaTro
             host = Environment.GetHostName();
             user = Environment.GetUserName();
             /* In case of domain user, user will have domain\user format */
-            if (user.Contains(host))
+            if (user.StartsWith(host + "\\"))
             {
                 user = user.Substring((host.Length + 1));
             }
@@ -134,7 +134,7 @@ namespace RalvaTro
                 // they add no extra blanks.
                 if (word.Length != 0)
                 {
-                    if ((lineToCheck + word).Length > iLineBreakPos)
+                    if ((lineToCheck + word).Length > iLineBreakPos && lineToCheck.Length > 0)
                     {
                         finalLine += lineToCheck.Trim() + "\n";
                         lineToCheck = word + " ";
@@ -198,7 +198,7 @@ namespace RalvaTro
                     }
                 }
 
-                if (customString.Length > 0 && IsFlagOn(IDocumentWatermark.WATERMARK_FLAG_CUSTOM_TEXT))
+                if (customString?.Length > 0 && IsFlagOn(IDocumentWatermark.WATERMARK_FLAG_CUSTOM_TEXT))
                 {
                     stripWaterMarkText += customString;
                 }

@@ -55,8 +55,10 @@ namespace RalvaTro
                     
                     PointF ptFirstLine = new PointF(-strSize.Width / 2, -strSize.Height / 2);
 
-                    g.DrawString(txt, newFont, new SolidBrush(wmAtt.fontColor), ptFirstLine);
+                    SolidBrush brush = new SolidBrush(wmAtt.fontColor);
+                    g.DrawString(txt, newFont, brush, ptFirstLine);
 
+                    brush.Dispose();
                     newFont.Dispose();
                     g.Flush();
                     g.Dispose();
@@ -78,6 +80,7 @@ namespace RalvaTro
                 using (MemoryStream newStream = new MemoryStream())
                 {
                     watermarkImage.Save(newStream, ImageFormat.Png);
+                    watermarkImage.Dispose();
                     // FeedData reads from the current position, so the stream must be rewound
                     // after Save.
                     newStream.Position = 0;
@@ -168,7 +171,7 @@ namespace RalvaTro
         }
         /// <summary>
         /// The record lives in a part with the relationship id renvovoDlpExtProp2024. Returns
-        /// false when that part is absent; the stream and reader are left open.
+        /// false when that part is absent; the reader and its stream are closed after reading.
         /// </summary>
         public static bool GetExtendedData(OpenXmlPart  openXmlPart, ref string data)
         {
@@ -180,6 +183,7 @@ namespace RalvaTro
                 Stream inStream = oxPart.GetStream();
                 StreamReader reader = new StreamReader(inStream);
                 data = reader.ReadToEnd();
+                reader.Close();
             }
             catch (System.ArgumentOutOfRangeException)
             {

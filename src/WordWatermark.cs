@@ -37,7 +37,8 @@ namespace RalvaTro
             }
             else
             {
-                sectionProperties.Append(headerReference);
+                // Header references come first in a section's properties.
+                sectionProperties.PrependChild(headerReference);
             }
         }
         public SdtProperties GetSdtProperties()
@@ -373,6 +374,7 @@ namespace RalvaTro
                     if (doc.MainDocumentPart == null || doc.MainDocumentPart.Document.Body == null)
                     {
                         doc.Dispose();
+                        stream.Close();
                         return false;
                     }
                     try
@@ -410,21 +412,21 @@ namespace RalvaTro
                                 {
                                     // create new record and append it in the recordlist.
                                     outputData = WatermarkHelper.AppendNodeInXMLList(extData, watermarkContent.GetMacAddress(), watermarkContent.GetIPAddress(), watermarkContent.GetTimeStamp(), watermarkContent.GetHostName(), watermarkContent.GetUserName(), DocumentWatermark.GetWatermarkAttributes().GetHistoryCount(), DocumentWatermark.GetWatermarkAttributes().GetCustomWatermarkText());
-
-                                    string newlineSperator = "";
-                                    // Text is prepended only when the history text differs from
-                                    // the current stamp. A newline is inserted unless the history
-                                    // text already ends with one.
-                                    if (appendText.CompareTo(watermarkText) != 0)
-                                    {
-                                        if (appendText[appendText.Length - 1] != '\n') newlineSperator = "\n";
-                                        watermarkText = appendText + newlineSperator + watermarkText;
-                                    }
                                 }
                                 else
                                 {
                                     // update last entry in recordlist.
                                     outputData = WatermarkHelper.UpdateLastRecord(extData, watermarkContent.GetTimeStamp());
+                                }
+
+                                string newlineSperator = "";
+                                // Text is prepended only when the history text differs from
+                                // the current stamp. A newline is inserted unless the history
+                                // text already ends with one.
+                                if (appendText.CompareTo(watermarkText) != 0)
+                                {
+                                    if (appendText[appendText.Length - 1] != '\n') newlineSperator = "\n";
+                                    watermarkText = appendText + newlineSperator + watermarkText;
                                 }
                                 // An empty string leaves the header text as it was.
                                 if(watermarkText.Length != 0) 
