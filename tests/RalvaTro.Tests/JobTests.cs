@@ -9,6 +9,7 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using Xunit;
 using Sheet = DocumentFormat.OpenXml.Spreadsheet;
+using Word = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace RalvaTro.Tests
 {
@@ -55,6 +56,61 @@ namespace RalvaTro.Tests
                     Assert.Single(((VmlDrawingPart)sheet.GetPartById(drawingId)).ImageParts);
                 }
             }
+        }
+
+        [Fact]
+        public void WordHeaderReferenceComesFirstInAnExistingSection()
+        {
+            Samples.Configure();
+            string path = Samples.Copy("sample.docx");
+            using (WordprocessingDocument doc = WordprocessingDocument.Open(path, true))
+                doc.MainDocumentPart.Document.Body.Append(new Word.SectionProperties(new Word.PageSize { Width = 11906U, Height = 16838U }));
+
+            Assert.Equal(ErrorCodeEnum.ERROR_QHWM_SUCCESS, Samples.Stamp(path, FileTypeEnum.Word));
+
+            using (WordprocessingDocument doc = WordprocessingDocument.Open(path, false))
+                Assert.IsType<Word.HeaderReference>(doc.MainDocumentPart.Document.Body.GetFirstChild<Word.SectionProperties>().FirstChild);
+        }
+
+        [Fact]
+        public void ExcelHeaderGoesInSchemaOrderAmongPageBreaksAndTables()
+        {
+            Samples.Configure();
+            string path = Samples.Copy("sample.xlsx");
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Open(path, true))
+                foreach (WorksheetPart sheet in doc.WorkbookPart.WorksheetParts)
+                    sheet.Worksheet.Append(
+                        new Sheet.RowBreaks(new Sheet.Break { Id = 5U, Max = 16383U, ManualPageBreak = true }) { Count = 1U, ManualBreakCount = 1U },
+                        new Sheet.WebPublishItems(new Sheet.WebPublishItem { Id = 1U, DivId = "d1", SourceType = Sheet.WebSourceValues.Sheet, DestinationFile = "page.htm" }) { Count = 1U },
+                        new Sheet.TableParts { Count = 0U });
+
+            Assert.Equal(ErrorCodeEnum.ERROR_QHWM_SUCCESS, Samples.Stamp(path, FileTypeEnum.Excel));
+
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Open(path, false))
+                foreach (WorksheetPart sheet in doc.WorkbookPart.WorksheetParts)
+                    Assert.Equal(new[] { "sheetData", "headerFooter", "rowBreaks", "legacyDrawingHF", "picture", "webPublishItems", "tableParts" },
+                        sheet.Worksheet.ChildElements.Select(element => element.LocalName));
+        }
+
+        [Fact]
+        public void ExcelHeaderPictureLinkedOnlyFromItsDrawingIsReplaced()
+        {
+            Samples.Configure();
+            string path = Samples.Copy("sample.xlsx");
+            Samples.Stamp(path, FileTypeEnum.Excel);
+            // As Excel links a header picture: from the VML drawing alone.
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Open(path, true))
+                foreach (WorksheetPart sheet in doc.WorkbookPart.WorksheetParts)
+                {
+                    sheet.Worksheet.RemoveAllChildren<Sheet.Picture>();
+                    sheet.DeletePart("renvovoDlpWmImg2024");
+                }
+
+            Assert.Equal(ErrorCodeEnum.ERROR_QHWM_SUCCESS, Samples.Stamp(path, FileTypeEnum.Excel));
+
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Open(path, false))
+                foreach (WorksheetPart sheet in doc.WorkbookPart.WorksheetParts)
+                    Assert.Single(sheet.VmlDrawingParts);
         }
 
         [Fact]
@@ -161,6 +217,22 @@ namespace RalvaTro.Tests
             Assert.StartsWith((string)records[0].Element("TS"), text);
             Assert.Contains("\n" + (string)records[1].Element("TS") + " ", text);
             Assert.EndsWith(" Second", text);
+        }
+
+        [Theory]
+        [InlineData("sample.docx", FileTypeEnum.Word)]
+        [InlineData("sample.pptx", FileTypeEnum.Powerpoint)]
+        public void RefreshOnTheSameMachineKeepsTheEarlierStampsInView(string sample, FileTypeEnum fileType)
+        {
+            string path = Samples.Copy(sample);
+            foreach (string text in new[] { "First", "Second", "Second" })
+            {
+                Samples.Configure(a => { a.SetVisibilityCount(3); Samples.SetCustomText(a, text); });
+                Assert.Equal(ErrorCodeEnum.ERROR_QHWM_SUCCESS, Samples.Stamp(path, fileType));
+            }
+
+            Assert.Equal(2, Samples.History(path, fileType).Length);
+            Assert.Contains("First", fileType == FileTypeEnum.Word ? Samples.WordText(path) : Samples.PowerpointText(path));
         }
 
         [Fact]

@@ -105,7 +105,8 @@ namespace RalvaTro.Tests
             var newestFirst = new List<Dictionary<string, string>>
             {
                 new Dictionary<string, string> { ["TS"] = "t2", ["IP"] = "10.0.0.2", ["CustomWMString"] = "" },
-                new Dictionary<string, string> { ["TS"] = "t1", ["IP"] = "10.0.0.1", ["CustomWMString"] = "" },
+                // A record stored without the custom-text key.
+                new Dictionary<string, string> { ["TS"] = "t1", ["IP"] = "10.0.0.1" },
             };
 
             Assert.Equal("t1\n10.0.0.1\nt2\n10.0.0.2", new WatermarkContent().GetWatermarkString(FileTypeEnum.Word, newestFirst));

@@ -100,5 +100,18 @@ namespace RalvaTro.Tests
                 return header.Header.Descendants<DocumentFormat.OpenXml.Vml.TextPath>().Last().String.Value;
             }
         }
+
+        /// <summary>
+        /// The visible text of the PowerPoint watermark on the first slide's layout.
+        /// </summary>
+        public static string PowerpointText(string path)
+        {
+            using (PresentationDocument doc = PresentationDocument.Open(path, false))
+            {
+                SlideLayoutPart layout = doc.PresentationPart.SlideParts.First().SlideLayoutPart;
+                return layout.SlideLayout.Descendants<DocumentFormat.OpenXml.Presentation.Shape>()
+                    .Single(shape => shape.GetAttributes().Any(a => a.LocalName == "Name" && a.Value == "renvovoDlpShapeName2024")).TextBody.InnerText;
+            }
+        }
     }
 }
