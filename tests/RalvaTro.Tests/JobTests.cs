@@ -128,9 +128,7 @@ namespace RalvaTro.Tests
                 Assert.NotEmpty(layouts);
                 foreach (SlideLayoutPart layout in layouts)
                 {
-                    var marked = layout.SlideLayout.Descendants<DocumentFormat.OpenXml.Presentation.Shape>()
-                        .Single(shape => shape.GetAttributes().Any(a => a.LocalName == "Name" && a.Value == "renvovoDlpShapeName2024"));
-                    Assert.Contains(Dns.GetHostName(), marked.TextBody.InnerText);
+                    Assert.Contains(Dns.GetHostName(), Samples.MarkedShape(layout).TextBody.InnerText);
                 }
             }
         }

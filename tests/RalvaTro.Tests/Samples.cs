@@ -108,10 +108,17 @@ namespace RalvaTro.Tests
         {
             using (PresentationDocument doc = PresentationDocument.Open(path, false))
             {
-                SlideLayoutPart layout = doc.PresentationPart.SlideParts.First().SlideLayoutPart;
-                return layout.SlideLayout.Descendants<DocumentFormat.OpenXml.Presentation.Shape>()
-                    .Single(shape => shape.GetAttributes().Any(a => a.LocalName == "Name" && a.Value == "renvovoDlpShapeName2024")).TextBody.InnerText;
+                return MarkedShape(doc.PresentationPart.SlideParts.First().SlideLayoutPart).TextBody.InnerText;
             }
+        }
+
+        /// <summary>
+        /// The one watermark shape of a layout, found by its identifier attribute.
+        /// </summary>
+        public static DocumentFormat.OpenXml.Presentation.Shape MarkedShape(SlideLayoutPart layout)
+        {
+            return layout.SlideLayout.Descendants<DocumentFormat.OpenXml.Presentation.Shape>()
+                .Single(shape => shape.GetAttributes().Any(a => a.LocalName == "Name" && a.Value == "renvovoDlpShapeName2024"));
         }
     }
 }
