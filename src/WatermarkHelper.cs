@@ -15,9 +15,7 @@ namespace RalvaTro
     {
         public static Stream GetStream(String docPath)
         {
-            FileStream fs = null;
-            fs = File.Open(docPath, FileMode.Open);
-            return fs;
+            return File.Open(docPath, FileMode.Open);
         }
 
         /// <summary>
@@ -105,7 +103,7 @@ namespace RalvaTro
             {
                 return null;
             }
-            FileStream fs = (FileStream)File.Open(filePath, FileMode.Open);
+            FileStream fs = File.Open(filePath, FileMode.Open);
             if (fs != null)
             {
                 if (!IsFileSizeAllowed(fs.Length, maxFileSize))
@@ -130,7 +128,7 @@ namespace RalvaTro
             }
             // Read-only with shared read/write lets a file another process holds open be read; the
             // stream cannot be written through.
-            FileStream fs = (FileStream)File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            FileStream fs = File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             if (fs != null)
             {
                 if (!IsFileSizeAllowed(fs.Length, maxFileSize))
@@ -158,7 +156,7 @@ namespace RalvaTro
             
             // dbFileSizeInKB is in kilobytes of 1024 bytes. With a limit of 100, a 102400-byte
             // file (exactly 100 KB) passes and 102401 bytes fails.
-            if((double)fileSize / 1024 > (double)dbFileSizeInKB)
+            if((double)fileSize / 1024 > dbFileSizeInKB)
             {
                 Debug.WriteLine("File Size Not Allowed");
                 return false;
@@ -243,9 +241,9 @@ namespace RalvaTro
             }
             return true;
         }
-        public static bool IsWatermarked(string strXmlData, string strhostName, string strMacAdd, string strUserName, string strIpAddress, ref ErrorCodeEnum ErrorNum)
+        public static bool IsWatermarked(string strXmlData, string strHostName, string strMacAdd, string strUserName, string strIpAddress, ref ErrorCodeEnum ErrorNum)
         {
-            string strHostName = "";
+            string strHost = "";
             string strUser = "";
             string strMac = "";
             string strIp = "";
@@ -254,17 +252,15 @@ namespace RalvaTro
             // Last throws on an empty list, so a WaterMarks root with no WaterMark children raises
             // InvalidOperationException instead of reaching the null branch below. Only the newest
             // record is inspected.
-            XElement xWatermarks = System.Linq.Enumerable.Last(
-                                    System.Linq.Enumerable.ToList(
-                                    xDoc.Element("WaterMarks").Elements("WaterMark")));
-            if (xWatermarks != null)
+            XElement xLastWatermark = xDoc.Element("WaterMarks").Elements("WaterMark").ToList().Last();
+            if (xLastWatermark != null)
             {
-                foreach (XElement xWatermark in xWatermarks.Elements())
+                foreach (XElement xItem in xLastWatermark.Elements())
                 {
-                    if (xWatermark.Name == "MAC") strMac = xWatermark.Value;
-                    else if (xWatermark.Name == "Host") strHostName = xWatermark.Value;
-                    else if (xWatermark.Name == "UserName") strUser = xWatermark.Value;
-                    else if (xWatermark.Name == "IP") strIp = xWatermark.Value;                    
+                    if (xItem.Name == "MAC") strMac = xItem.Value;
+                    else if (xItem.Name == "Host") strHost = xItem.Value;
+                    else if (xItem.Name == "UserName") strUser = xItem.Value;
+                    else if (xItem.Name == "IP") strIp = xItem.Value;                    
                 }
             }
             else
@@ -283,7 +279,7 @@ namespace RalvaTro
                 ErrorNum = ErrorCodeEnum.ERROR_QHWM_ALREADY_WATERMARKED_ON_DIFF_MAC;
                 return true;
             }
-            if (strHostName != strhostName && IsFlagOn((int)WaterMarkFlags.HostName))
+            if (strHost != strHostName && IsFlagOn((int)WaterMarkFlags.HostName))
             {
                 ErrorNum = ErrorCodeEnum.ERROR_QHWM_ALREADY_WATERMARKED_ON_DIFF_MAC;
                 return true;
@@ -315,9 +311,8 @@ namespace RalvaTro
             if (iNoRecordVisible <= 0)
                 return lstRecords;
 
-            List<XElement> xWatermarks = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Reverse(
-                                                XDocument.Parse(strXmlData).Element("WaterMarks").Elements("WaterMark")), iNoRecordVisible));
-            if (xWatermarks != null && System.Linq.Enumerable.Any(xWatermarks))
+            List<XElement> xWatermarks = XDocument.Parse(strXmlData).Element("WaterMarks").Elements("WaterMark").Reverse().Take(iNoRecordVisible).ToList();
+            if (xWatermarks != null && xWatermarks.Any())
             {
                 foreach (XElement xWatermark in xWatermarks)
                 {
@@ -344,9 +339,8 @@ namespace RalvaTro
             if (iNoOfRecordsToCompare <= 0)
                 return false;
 
-            List<XElement> xWatermarks = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Reverse(
-                                                XDocument.Parse(strXmlData).Element("WaterMarks").Elements("WaterMark")), iNoOfRecordsToCompare));
-            if (xWatermarks != null && System.Linq.Enumerable.Any(xWatermarks))
+            List<XElement> xWatermarks = XDocument.Parse(strXmlData).Element("WaterMarks").Elements("WaterMark").Reverse().Take(iNoOfRecordsToCompare).ToList();
+            if (xWatermarks != null && xWatermarks.Any())
             {
                 foreach (XElement xWatermark in xWatermarks)
                 {
@@ -368,10 +362,9 @@ namespace RalvaTro
 
             XDocument xDoc = XDocument.Parse(strXmlData);
 
-            List<XElement> xWatermarks = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(System.Linq.Enumerable.Reverse(
-                                                 xDoc.Element("WaterMarks").Elements("WaterMark")), 1));
+            List<XElement> xWatermarks = xDoc.Element("WaterMarks").Elements("WaterMark").Reverse().Take(1).ToList();
 
-            if (xWatermarks != null && System.Linq.Enumerable.Any(xWatermarks))
+            if (xWatermarks != null && xWatermarks.Any())
             {
                 foreach (XElement xWatermark in xWatermarks)
                 {
@@ -472,14 +465,13 @@ namespace RalvaTro
             {
                 return false;
             }
-            List<XElement> xWatermarks = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Reverse(
-                                             XDocument.Parse(strData).Element("WaterMarks").Elements("WaterMark")));
+            List<XElement> xWatermarks = XDocument.Parse(strData).Element("WaterMarks").Elements("WaterMark").Reverse().ToList();
 
             if (xWatermarks.Count <= 0)
             {
                 return false;
             }
-            if (xWatermarks != null && System.Linq.Enumerable.Any(xWatermarks))
+            if (xWatermarks != null && xWatermarks.Any())
             {
                 foreach (XElement xWatermark in xWatermarks)
                 {
@@ -524,7 +516,7 @@ namespace RalvaTro
             {
                 XDocument xDoc = XDocument.Parse(strXMLData);
                 XElement xRoot = xDoc.Element("WaterMarks");
-                int iCount = xRoot == null ? 0 : System.Linq.Enumerable.Count(xRoot.Elements("WaterMark"));
+                int iCount = xRoot == null ? 0 : xRoot.Elements("WaterMark").Count();
                 // With iHistoryToMaintain of 3 and three stored records, the oldest is removed
                 // before the append, leaving three. A limit of 0 or less still removes one and
                 // adds one each call.
@@ -532,7 +524,7 @@ namespace RalvaTro
                 {
                     // Descendants searches the whole tree, so this takes the first WaterMark in
                     // document order, which is the oldest record.
-                    XElement xWaterMark = System.Linq.Enumerable.FirstOrDefault(xDoc.Descendants("WaterMark"));
+                    XElement xWaterMark = xDoc.Descendants("WaterMark").FirstOrDefault();
                     if (xWaterMark != null)
                     {
                         xWaterMark.Remove();
