@@ -2,7 +2,6 @@ using System;
 using System.IO.IsolatedStorage;
 using System.Security;
 using System.Security.Policy;
-using System.Threading;
 using DocumentFormat.OpenXml.Packaging;
 
 
@@ -19,7 +18,7 @@ namespace RalvaTro
         private static IWatermark? pptInstance = null;
         private static volatile IWatermark? pdfInstance = null;
         private static readonly Object padlock = new Object();
-        private static WatermarkAttributes? watermarkAtributes = null;
+        private static WatermarkAttributes? sharedAttributes = null;
 
         /// <summary>
         /// pdfInstance serves as the marker for all four instances, because
@@ -62,7 +61,7 @@ namespace RalvaTro
             // SetWatermarkAttributes changes take effect on the next use.
             instance?.SetWaterMarkAttribute(
                 DocumentWatermark.GetWatermarkAttributes());
-            return (instance);
+            return instance;
 
         }
         #region API
@@ -169,11 +168,11 @@ namespace RalvaTro
                 // IsWatermarkedDocument, which rejects them.
                 if (filePath.EndsWith(".tmp"))
                 {
-                    return (errorCode);
+                    return errorCode;
                 }
                 // A false return from the implementation, with no exception, is reported as
                 // ERROR_QHWM_INTERNAL.
-                if (!(GetInstance(fileType)).AddWatermark(filePath, fileType))
+                if (!GetInstance(fileType).AddWatermark(filePath, fileType))
                 {
                     errorCode = ErrorCodeEnum.ERROR_QHWM_INTERNAL;
                 }
@@ -213,33 +212,33 @@ namespace RalvaTro
         {
             lock (padlock)
             {
-                if (watermarkAtributes is null)
+                if (sharedAttributes is null)
                 {
-                    watermarkAtributes = new WatermarkAttributes();
+                    sharedAttributes = new WatermarkAttributes();
                 }
 
-                watermarkAtributes.bgColor = wmAttributes.bgColor;
-                watermarkAtributes.fontColor = wmAttributes.fontColor;
-                watermarkAtributes.strFontColor = wmAttributes.strFontColor;
-                watermarkAtributes.fontname = wmAttributes.fontname;
-                watermarkAtributes.fontsize = wmAttributes.fontsize;
-                watermarkAtributes.position = wmAttributes.position;
-                watermarkAtributes.height = wmAttributes.height;
-                watermarkAtributes.width = wmAttributes.width;
-                watermarkAtributes.x = wmAttributes.x;
-                watermarkAtributes.y = wmAttributes.y;
-                watermarkAtributes.SetVisibilityCount(
+                sharedAttributes.bgColor = wmAttributes.bgColor;
+                sharedAttributes.fontColor = wmAttributes.fontColor;
+                sharedAttributes.strFontColor = wmAttributes.strFontColor;
+                sharedAttributes.fontname = wmAttributes.fontname;
+                sharedAttributes.fontsize = wmAttributes.fontsize;
+                sharedAttributes.position = wmAttributes.position;
+                sharedAttributes.height = wmAttributes.height;
+                sharedAttributes.width = wmAttributes.width;
+                sharedAttributes.x = wmAttributes.x;
+                sharedAttributes.y = wmAttributes.y;
+                sharedAttributes.SetVisibilityCount(
                         wmAttributes.GetVisibilityCount());
-                watermarkAtributes.SetHistoryCount(
+                sharedAttributes.SetHistoryCount(
                         wmAttributes.GetHistoryCount());
 
-                watermarkAtributes.SetWatermarkCheckFlags(wmAttributes.GetwatermarkCheckFlags());
-                watermarkAtributes.SetWaterMarkDisplayTextFlags(wmAttributes.GetWaterMarkDisplayTextFlags());
-                watermarkAtributes.SetWaterMarkFileTypes(wmAttributes.GetWaterMarkFileTypes());
-                watermarkAtributes.SetWaterMarkBreakLineMaxSize(wmAttributes.GetWaterMarkBreakLineMaxSize());
-                watermarkAtributes.SetWaterMarkFieldTruncateValue(wmAttributes.GetWaterMarkFieldTruncateValue());
-                watermarkAtributes.SetCustomWatermarkText(wmAttributes.GetCustomWatermarkText());
-                watermarkAtributes.SetMaxFileSize(wmAttributes.GetMaxFileSize());
+                sharedAttributes.SetWatermarkCheckFlags(wmAttributes.GetwatermarkCheckFlags());
+                sharedAttributes.SetWaterMarkDisplayTextFlags(wmAttributes.GetWaterMarkDisplayTextFlags());
+                sharedAttributes.SetWaterMarkFileTypes(wmAttributes.GetWaterMarkFileTypes());
+                sharedAttributes.SetWaterMarkBreakLineMaxSize(wmAttributes.GetWaterMarkBreakLineMaxSize());
+                sharedAttributes.SetWaterMarkFieldTruncateValue(wmAttributes.GetWaterMarkFieldTruncateValue());
+                sharedAttributes.SetCustomWatermarkText(wmAttributes.GetCustomWatermarkText());
+                sharedAttributes.SetMaxFileSize(wmAttributes.GetMaxFileSize());
 
 
             }
@@ -250,31 +249,31 @@ namespace RalvaTro
             WatermarkAttributes watermarkAttributes = new WatermarkAttributes();
             lock (padlock)
             {
-                if (watermarkAtributes is null && watermarkAtributes is null)
+                if (sharedAttributes is null)
                 {
-                    watermarkAtributes = new WatermarkAttributes();
+                    sharedAttributes = new WatermarkAttributes();
                 }
-                watermarkAttributes.SetWaterMarkFileTypes(watermarkAtributes.GetWaterMarkFileTypes());
-                watermarkAttributes.bgColor = watermarkAtributes.bgColor;
-                watermarkAttributes.fontColor = watermarkAtributes.fontColor;
-                watermarkAttributes.strFontColor = watermarkAtributes.strFontColor;
-                watermarkAttributes.fontname = watermarkAtributes.fontname;
-                watermarkAttributes.fontsize = watermarkAtributes.fontsize;
-                watermarkAttributes.position = watermarkAtributes.position;
+                watermarkAttributes.SetWaterMarkFileTypes(sharedAttributes.GetWaterMarkFileTypes());
+                watermarkAttributes.bgColor = sharedAttributes.bgColor;
+                watermarkAttributes.fontColor = sharedAttributes.fontColor;
+                watermarkAttributes.strFontColor = sharedAttributes.strFontColor;
+                watermarkAttributes.fontname = sharedAttributes.fontname;
+                watermarkAttributes.fontsize = sharedAttributes.fontsize;
+                watermarkAttributes.position = sharedAttributes.position;
                 watermarkAttributes.SetVisibilityCount(
-                        watermarkAtributes.GetVisibilityCount());
+                        sharedAttributes.GetVisibilityCount());
                 watermarkAttributes.SetHistoryCount(
-                        watermarkAtributes.GetHistoryCount());
-                watermarkAttributes.height = watermarkAtributes.height;
-                watermarkAttributes.width = watermarkAtributes.width;
-                watermarkAttributes.x = watermarkAtributes.x;
-                watermarkAttributes.y = watermarkAtributes.y;
-                watermarkAttributes.SetWatermarkCheckFlags(watermarkAtributes.GetwatermarkCheckFlags());
-                watermarkAttributes.SetWaterMarkDisplayTextFlags(watermarkAtributes.GetWaterMarkDisplayTextFlags());
-                watermarkAttributes.SetWaterMarkBreakLineMaxSize(watermarkAtributes.GetWaterMarkBreakLineMaxSize());
-                watermarkAttributes.SetWaterMarkFieldTruncateValue(watermarkAtributes.GetWaterMarkFieldTruncateValue());
-                watermarkAttributes.SetCustomWatermarkText(watermarkAtributes.GetCustomWatermarkText());
-                watermarkAttributes.SetMaxFileSize(watermarkAtributes.GetMaxFileSize());
+                        sharedAttributes.GetHistoryCount());
+                watermarkAttributes.height = sharedAttributes.height;
+                watermarkAttributes.width = sharedAttributes.width;
+                watermarkAttributes.x = sharedAttributes.x;
+                watermarkAttributes.y = sharedAttributes.y;
+                watermarkAttributes.SetWatermarkCheckFlags(sharedAttributes.GetwatermarkCheckFlags());
+                watermarkAttributes.SetWaterMarkDisplayTextFlags(sharedAttributes.GetWaterMarkDisplayTextFlags());
+                watermarkAttributes.SetWaterMarkBreakLineMaxSize(sharedAttributes.GetWaterMarkBreakLineMaxSize());
+                watermarkAttributes.SetWaterMarkFieldTruncateValue(sharedAttributes.GetWaterMarkFieldTruncateValue());
+                watermarkAttributes.SetCustomWatermarkText(sharedAttributes.GetCustomWatermarkText());
+                watermarkAttributes.SetMaxFileSize(sharedAttributes.GetMaxFileSize());
             }
             return watermarkAttributes;
         }
@@ -282,7 +281,6 @@ namespace RalvaTro
         public static void VerifySecurityEvidenceForIsolatedStorage()
         {
             bool bIsolatedStorageFound = true;
-            Evidence? evidence = Thread.GetDomain().Evidence;
             try
             {
                 // Opening and immediately disposing the store is only a probe. Its failure is what
