@@ -231,7 +231,6 @@ namespace RalvaTro
         private List<Dictionary<string, string>> GetLastNRecords(PdfDocument pDocument, int iTotNumberOfRecord)
         {
             List<Dictionary<string, string>>resultStringEntryList = new List<Dictionary<string, string>>();
-            resultStringEntryList.Clear();
 
             if ((0 == iTotNumberOfRecord) || (pDocument == null))
             {
@@ -262,11 +261,10 @@ namespace RalvaTro
                     break;
                 }
                 iRemainingRecordToRead--;
-                var Item = WmMainRecord.Elements.ElementAt(i);
-                resultKeyEntryList.Add(Item.Key);
+                var item = WmMainRecord.Elements.ElementAt(i);
+                resultKeyEntryList.Add(item.Key);
             }
 
-            resultStringEntryList = new List<Dictionary<string, string>>();
             foreach (String key in resultKeyEntryList)
             {                
                 Dictionary<string, string> lastNRecords = new Dictionary<string, string>();
@@ -282,10 +280,10 @@ namespace RalvaTro
             return resultStringEntryList;
         }
                 
-        String GetWaterMarkString(PdfDocument pDocument, FileTypeEnum enumFileType, ref WatermarkContent WatermarkContent)
+        String GetWaterMarkString(PdfDocument pDocument, FileTypeEnum enumFileType, ref WatermarkContent watermarkContent)
         {
             String strWaterMarkString = "";
-            String strCurWatermarkString = WatermarkContent.GetWatermarkString(enumFileType);
+            String strCurWatermarkString = watermarkContent.GetWatermarkString(enumFileType);
             if(strCurWatermarkString.Length == 0)
             {
                 return strWaterMarkString;
@@ -302,7 +300,7 @@ namespace RalvaTro
             }
             else
             {
-                strWaterMarkString = WatermarkContent.GetWatermarkString(enumFileType, lstLastNRecord);
+                strWaterMarkString = watermarkContent.GetWatermarkString(enumFileType, lstLastNRecord);
                 if (strWaterMarkString.Length == 0)
                 {
                     strWaterMarkString = strCurWatermarkString;
@@ -452,7 +450,7 @@ namespace RalvaTro
                     // The new image key is found by comparing the first page's image keys before
                     // and after drawing, since DrawImage does not return the resource name it
                     // creates.
-                    List<string> listDif = GetListOfImgId(firstPageAfterUpdate).Except(ListOfImgIdBefore).ToList<string>();
+                    List<string> listDif = GetListOfImgId(firstPageAfterUpdate).Except(ListOfImgIdBefore).ToList();
                     strImageId = listDif.ElementAt(0);
                 }
 
@@ -510,7 +508,7 @@ namespace RalvaTro
                 PdfPage firstPageAfterUpdate = pDocument.Pages[0];
 
                 /* Get diff to get the new image added so that it can be recorded in the history */
-                List<string> listDif = GetListOfImgId(firstPageAfterUpdate).Except(ListOfImgIdBefore).ToList<string>();
+                List<string> listDif = GetListOfImgId(firstPageAfterUpdate).Except(ListOfImgIdBefore).ToList();
                 // Throws if drawing added no new image key to the first page; the catch below then
                 // returns false and the document is not saved.
                 String strDifImgId = listDif.ElementAt(0);
