@@ -27,7 +27,7 @@ namespace RalvaTro
         /// Filled by WatermarkHelper.GetExtendedData in both IsWatermarkedDocument and
         /// AddWatermark, so it holds whatever the last file opened by this instance contained.
         /// </summary>
-        private string watermarkString; // Cached watermark string that we read from the PPT at once
+        private string watermarkHistoryXml; // Cached watermark history that we read from the PPT at once
 
         // Override this method and return null so that the object exists forever.
         [System.Security.Permissions.SecurityPermissionAttribute(System.Security.Permissions.SecurityAction.Demand, Flags = System.Security.Permissions.SecurityPermissionFlag.Infrastructure)]
@@ -91,7 +91,7 @@ namespace RalvaTro
         {
             Run run = new Run();
             // FontSize is in hundredths of a point, so a configured size of 40 becomes 4000.
-            RunProperties runProperties = new RunProperties() { Language = "en-US", FontSize = (Int32Value)(fontSize * 100), Bold = false, Capital = TextCapsValues.None, Spacing = 0, Dirty = false };
+            RunProperties runProperties = new RunProperties() { Language = "en-US", FontSize = fontSize * 100, Bold = false, Capital = TextCapsValues.None, Spacing = 0, Dirty = false };
 
             Outline outline = new Outline() { Width = 0 };
             SolidFill solidFill = new SolidFill();
@@ -328,49 +328,49 @@ namespace RalvaTro
         {
             WatermarkContent watermarkContent = new WatermarkContent();
 
-            Stream packagePart = null;
+            Stream stream = null;
             try
             {
                 // Returns null when the file is too large or cannot be opened, which is reported
                 // as an internal error rather than as not watermarked.
-                packagePart = WatermarkHelper.CheckFileSizeAndReturnStreamHandleEx(filePath, DocumentWatermark.GetWatermarkAttributes().GetMaxFileSize());
-                if (packagePart == null)
+                stream = WatermarkHelper.CheckFileSizeAndReturnStreamHandleEx(filePath, DocumentWatermark.GetWatermarkAttributes().GetMaxFileSize());
+                if (stream == null)
                     return ErrorCodeEnum.ERROR_QHWM_INTERNAL;
 
-                using (PresentationDocument presentationDocument = PresentationDocument.Open(packagePart, false)) // Open the file in read-only mode
+                using (PresentationDocument presentationDocument = PresentationDocument.Open(stream, false)) // Open the file in read-only mode
                 {
                     PresentationPart presentationPart = presentationDocument.PresentationPart;
 
-                    if (WatermarkHelper.GetExtendedData(presentationPart, ref watermarkString))
+                    if (WatermarkHelper.GetExtendedData(presentationPart, ref watermarkHistoryXml))
                     {
                         ErrorCodeEnum errorCode = ErrorCodeEnum.ERROR_QHWM_SUCCESS;
                         // Only a record matching this host, MAC address, user and IP counts.
                         // errorCode then comes from the helper rather than always being success.
-                        if (WatermarkHelper.IsWatermarked(watermarkString, watermarkContent.GetHostName(), watermarkContent.GetMacAddress(), watermarkContent.GetUserName(), watermarkContent.GetIPAddress(), ref errorCode)) //get watermarked record
+                        if (WatermarkHelper.IsWatermarked(watermarkHistoryXml, watermarkContent.GetHostName(), watermarkContent.GetMacAddress(), watermarkContent.GetUserName(), watermarkContent.GetIPAddress(), ref errorCode)) //get watermarked record
                         {
                             presentationDocument.Dispose();
-                            packagePart.Close();
+                            stream.Close();
                             return errorCode;
                         }
                         else //empty record or not match
                         {
                             presentationDocument.Dispose();
-                            packagePart.Close();
+                            stream.Close();
                             return ErrorCodeEnum.ERROR_QHWM_NOT_WATERMARKED;
                         }
                     }
 
                     presentationDocument.Dispose();
-                    packagePart.Close();
+                    stream.Close();
                     return ErrorCodeEnum.ERROR_QHWM_NOT_WATERMARKED;
                 }
 
             }
             catch (Exception)
             {
-                if (packagePart != null)
+                if (stream != null)
                 {
-                    packagePart.Close();
+                    stream.Close();
                 }
                 // Any read or parse failure is treated as not watermarked, so a damaged file will
                 // be offered for watermarking.
@@ -386,60 +386,60 @@ namespace RalvaTro
             // Get the watermark string based on file type
             string waterMarkText = watermarkContent.GetWatermarkString(fileType);
 
-            Stream packagePart = null;
+            Stream stream = null;
             try
             {
                 // This is the non-Ex helper, unlike the read-only check in IsWatermarkedDocument.
-                packagePart = WatermarkHelper.CheckFileSizeAndReturnStreamHandle(filePath, DocumentWatermark.GetWatermarkAttributes().GetMaxFileSize());
-                if (packagePart == null)
+                stream = WatermarkHelper.CheckFileSizeAndReturnStreamHandle(filePath, DocumentWatermark.GetWatermarkAttributes().GetMaxFileSize());
+                if (stream == null)
                     return false;
 
-                using (PresentationDocument presentationDocument = PresentationDocument.Open(packagePart, true)) // Open the file in ReadWrite mode
+                using (PresentationDocument presentationDocument = PresentationDocument.Open(stream, true)) // Open the file in ReadWrite mode
                 {
                     PresentationPart presentationPart = presentationDocument.PresentationPart;
                     string newXMLString = "";
 
-                    string existingXMLString = "";
-                    if (WatermarkHelper.GetExtendedData(presentationPart, ref watermarkString))
+                    string historyText = "";
+                    if (WatermarkHelper.GetExtendedData(presentationPart, ref watermarkHistoryXml))
                     {
                         // Read the last record
                         if (DocumentWatermark.GetWatermarkAttributes().GetVisibilityCount() == 1)
                         {
                             // if visiblityCount is 1 then only empty string should be appended in Powerpoint
-                            existingXMLString = watermarkContent.GetWatermarkString(fileType);
+                            historyText = watermarkContent.GetWatermarkString(fileType);
                         }
                         else
                         {
                             // Fetches the previous VisibilityCount - 1 records so the visible text
                             // shows them together with the current one.
-                            List<Dictionary<string, string>> lastHistoryAttributes = WatermarkHelper.GetLastRecord(watermarkString, DocumentWatermark.GetWatermarkAttributes().GetVisibilityCount() - 1);
-                            existingXMLString = watermarkContent.GetWatermarkString(fileType, lastHistoryAttributes);
+                            List<Dictionary<string, string>> lastHistoryAttributes = WatermarkHelper.GetLastRecord(watermarkHistoryXml, DocumentWatermark.GetWatermarkAttributes().GetVisibilityCount() - 1);
+                            historyText = watermarkContent.GetWatermarkString(fileType, lastHistoryAttributes);
                         }
 
                         // Check if the last record in xml file does not already exists compare with current record
-                        if (!WatermarkHelper.CheckLastRecord(watermarkString, 1, watermarkContent.GetHostName(), watermarkContent.GetUserName(), watermarkContent.GetMacAddress(), watermarkContent.GetIPAddress(), watermarkContent.GetTimeStamp(), DocumentWatermark.GetWatermarkAttributes().GetCustomWatermarkText()))//append history of watermark info in file
+                        if (!WatermarkHelper.CheckLastRecord(watermarkHistoryXml, 1, watermarkContent.GetHostName(), watermarkContent.GetUserName(), watermarkContent.GetMacAddress(), watermarkContent.GetIPAddress(), watermarkContent.GetTimeStamp(), DocumentWatermark.GetWatermarkAttributes().GetCustomWatermarkText()))//append history of watermark info in file
                         {
                             // Appending new attribute to existing file and setting it in Extended Property
-                            newXMLString = WatermarkHelper.AppendNodeInXMLList(watermarkString, watermarkContent.GetMacAddress(), watermarkContent.GetIPAddress(), watermarkContent.GetTimeStamp(), watermarkContent.GetHostName(), watermarkContent.GetUserName(), DocumentWatermark.GetWatermarkAttributes().GetHistoryCount(), DocumentWatermark.GetWatermarkAttributes().GetCustomWatermarkText());
+                            newXMLString = WatermarkHelper.AppendNodeInXMLList(watermarkHistoryXml, watermarkContent.GetMacAddress(), watermarkContent.GetIPAddress(), watermarkContent.GetTimeStamp(), watermarkContent.GetHostName(), watermarkContent.GetUserName(), DocumentWatermark.GetWatermarkAttributes().GetHistoryCount(), DocumentWatermark.GetWatermarkAttributes().GetCustomWatermarkText());
                         }
                         else //update last record
                         {
-                            newXMLString = WatermarkHelper.UpdateLastRecord(watermarkString, watermarkContent.GetTimeStamp());
+                            newXMLString = WatermarkHelper.UpdateLastRecord(watermarkHistoryXml, watermarkContent.GetTimeStamp());
                         }
 
                         // Only place watermarks that are different from existing ones
                         string extraLine = "";
                         // Earlier records are prepended only when their text differs from the
                         // current text, so identical text is never shown twice.
-                        if (existingXMLString.CompareTo(waterMarkText) != 0)
+                        if (historyText.CompareTo(waterMarkText) != 0)
                         {
-                            if (existingXMLString[existingXMLString.Length - 1] != '\n')
+                            if (historyText[historyText.Length - 1] != '\n')
                             {
                                 // Keeps the new text on its own line under the previous
                                 // records.
                                 extraLine = "\n";
                             }
-                            waterMarkText = existingXMLString + extraLine + waterMarkText;
+                            waterMarkText = historyText + extraLine + waterMarkText;
                         }
 
                     }
@@ -458,11 +458,10 @@ namespace RalvaTro
                     // To modify the slidelayout file to add watermark
                     try
                     {
-                        IEnumerable<SlideLayoutPart> slideLayoutParts;
                         // Only layouts of the master used by the first slide's layout are stamped;
                         // layouts under other masters are left alone. A file with no slides throws
                         // here, and the empty catch skips stamping.
-                        slideLayoutParts = presentationPart.GetPartsOfType<
+                        IEnumerable<SlideLayoutPart> slideLayoutParts = presentationPart.GetPartsOfType<
                         SlidePart>().FirstOrDefault().GetPartsOfType<
                         SlideLayoutPart>().FirstOrDefault().SlideMasterPart.GetPartsOfType<SlideLayoutPart>();
 
@@ -480,14 +479,14 @@ namespace RalvaTro
                     presentationPart.Presentation.Save();
 
                     presentationDocument.Dispose();
-                    packagePart.Close();
+                    stream.Close();
                 }
             }
             catch (Exception ex)
             {
-                if (packagePart != null)
+                if (stream != null)
                 {
-                    packagePart.Close();
+                    stream.Close();
                 }
                 // Closes the stream before rethrowing, so the caller receives the failure with the
                 // file released.
