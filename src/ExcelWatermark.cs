@@ -73,9 +73,7 @@ namespace RalvaTro
             // sheet does after CreateImagePart; the exception is ignored so the existing link is
             // kept.
             try {
-                {
-                    part.AddPart(imagePart, "renvovoDlpWmImg2024");
-                }
+                part.AddPart(imagePart, "renvovoDlpWmImg2024");
             }
             catch (System.Exception) { }
             AddHeaderImage(part, imagePart);
@@ -325,7 +323,7 @@ namespace RalvaTro
         }
         public static OpenXmlElement GetPreceedingElementforPicture(WorksheetPart worksheetPart)
         {
-            List<Type> headerFooterPreceedingElementList = new List<Type>()
+            List<Type> picturePreceedingElementList = new List<Type>()
             {
             typeof (OleObjects),
             typeof (Controls),
@@ -334,16 +332,16 @@ namespace RalvaTro
             typeof (ExtensionList)
             };
 
-            OpenXmlElement preceedingSiblingOfHeaderFooterElement = null;
+            OpenXmlElement preceedingSiblingOfPictureElement = null;
             foreach (var element in worksheetPart.Worksheet.ChildElements)
             {
-                if (headerFooterPreceedingElementList.Contains(element.GetType()))
+                if (picturePreceedingElementList.Contains(element.GetType()))
                 {
-                    preceedingSiblingOfHeaderFooterElement = element;
+                    preceedingSiblingOfPictureElement = element;
                     break;
                 }
             }
-            return preceedingSiblingOfHeaderFooterElement;
+            return preceedingSiblingOfPictureElement;
         }
         private static void GeneratePartContent(WorksheetPart part, string idPart)
         {
