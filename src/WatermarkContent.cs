@@ -297,13 +297,13 @@ namespace RalvaTro
 
                 // Only one of the two flags is set here, and whichever it is selects the name to
                 // show.
-                string licenseName = IsFlagOn(IDocumentWatermark.WATERMARK_FLAG_USERNAME) ? userName : hostName;
+                string shownName = IsFlagOn(IDocumentWatermark.WATERMARK_FLAG_USERNAME) ? userName : hostName;
                 /* either username or hostname is set */
-                if (licenseName.Length > DocumentWatermark.GetWatermarkAttributes().GetWaterMarkFieldTruncateValue())
+                if (shownName.Length > DocumentWatermark.GetWatermarkAttributes().GetWaterMarkFieldTruncateValue())
                 {
-                    licenseName = Truncate(licenseName, DocumentWatermark.GetWatermarkAttributes().GetWaterMarkFieldTruncateValue());
+                    shownName = Truncate(shownName, DocumentWatermark.GetWatermarkAttributes().GetWaterMarkFieldTruncateValue());
                 }
-                userName_HostName += licenseName;
+                userName_HostName += shownName;
 
             }
             return userName_HostName;

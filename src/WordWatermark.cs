@@ -272,8 +272,7 @@ namespace RalvaTro
         public ErrorCodeEnum IsWatermarkedDocument(string filePath, FileTypeEnum fileType)
         {
             var watermarkAttributes = DocumentWatermark.GetWatermarkAttributes();
-            Stream stream = null;
-            stream = WatermarkHelper.CheckFileSizeAndReturnStreamHandleEx(filePath, watermarkAttributes.GetMaxFileSize());
+            Stream stream = WatermarkHelper.CheckFileSizeAndReturnStreamHandleEx(filePath, watermarkAttributes.GetMaxFileSize());
             // A null stream, for a missing or oversized file, is reported as an internal error
             // rather than as "not watermarked".
             if (stream == null)
