@@ -1,5 +1,3 @@
-using RalvaTro;
-
 namespace RalvaTro
 {
     /// <summary>
