@@ -6,7 +6,7 @@ using Xunit;
 namespace RalvaTro.Tests
 {
     /// <summary>
-    /// The rules the jobs rest on: file types and sizes, the stored history, the same-machine
+    /// The rules the stamp and the check rest on: file types and sizes, the stored history, the same-machine
     /// check and the text layout.
     /// </summary>
     public class RuleTests

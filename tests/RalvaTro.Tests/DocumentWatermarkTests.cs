@@ -14,9 +14,9 @@ using Word = DocumentFormat.OpenXml.Wordprocessing;
 namespace RalvaTro.Tests
 {
     /// <summary>
-    /// One test a job, through DocumentWatermark as a caller uses it.
+    /// One test for each thing a caller does, through DocumentWatermark as a caller uses it.
     /// </summary>
-    public class JobTests
+    public class DocumentWatermarkTests
     {
         [Fact]
         public void WordFileIsStampedWithThisMachinesText()
