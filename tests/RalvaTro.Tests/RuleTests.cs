@@ -6,8 +6,8 @@ using Xunit;
 namespace RalvaTro.Tests
 {
     /// <summary>
-    /// The rules the stamp and the check rest on: file types and sizes, the stored history, the same-machine
-    /// check and the text layout.
+    /// The rules the stamp and the check rest on: file types and sizes, the stored history, the
+    /// same-machine check and the text layout.
     /// </summary>
     public class RuleTests
     {
