@@ -7,11 +7,8 @@ using System.Linq;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using System.Drawing.Drawing2D;
 
 using System.Xml;
-using System.Text;
-using System.Drawing.Imaging;
 
 using System.Security.Permissions;
 

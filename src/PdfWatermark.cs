@@ -1,4 +1,3 @@
-using DocumentFormat.OpenXml.Packaging;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
@@ -9,7 +8,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Security.Permissions;
-using System.Xml.Serialization;
 
 namespace RalvaTro
 {

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Xml.Linq;
 using System.Drawing.Imaging;
 using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml;
 
 namespace RalvaTro
 {    
